@@ -24,6 +24,9 @@ namespace Cofferforge
             harmony = new Harmony(Id);
             ChestLocks.Configure(Config);
             FullaRules.Configure(Config, Logger);
+            ChestMachineFeed.Configure(Config);
+            StationRoutes.Configure(Config);
+            FullaBanter.Configure(Config);
             try
             {
                 // A transpiler that does not find its expected instructions throws here. Then
@@ -46,6 +49,10 @@ namespace Cofferforge
             if (!Ready) return;
             ChestLocks.UpdateInput();
             FullaRules.Tick();
+            ChestMachineFeed.UpdateInput();
+            StationRoutes.UpdateInput();
+            FullaBanter.Tick();
+            LinkHammer.Update();
         }
 
         private void OnDestroy()
