@@ -133,6 +133,8 @@ namespace Example
                     return true;
                 case "look" when a.Length == 4:
                     me.m_lookDir = (At(a, 1) - me.GetEyePoint()).normalized;
+                    // Two frames: the player finds what it hovers, then the hud shows it.
+                    UnityHost.Frame();
                     UnityHost.Frame();
                     output.WriteLine("Hover: " + Hud.instance.HoverText.Replace("\n", " | "));
                     return true;
