@@ -96,8 +96,8 @@ namespace Example
             smelting.m_fuelItem = Items["Coal"].GetComponent<ItemDrop>();
             smelting.m_conversion.Add(new Smelter.ItemConversion { m_from = Items["CopperOre"].GetComponent<ItemDrop>(), m_to = Items["Copper"].GetComponent<ItemDrop>() });
             GameObject ore = Make("add_ore", smelter.transform), fuel = Make("add_fuel", smelter.transform);
-            ore.transform.localPosition = new Vector3(0f, 1.4f, 0.9f);
-            fuel.transform.localPosition = new Vector3(0f, 0.6f, 0.9f);
+            ore.transform.localPosition = new Vector3(0f, 1.4f, -0.9f);
+            fuel.transform.localPosition = new Vector3(0f, 0.6f, -0.9f);
             Box(ore, Vector3.zero, new Vector3(0.6f, 0.4f, 0.2f));
             Box(fuel, Vector3.zero, new Vector3(0.6f, 0.4f, 0.2f));
             smelting.m_addOreSwitch = ore.AddComponent<Switch>();

@@ -23,8 +23,8 @@ namespace Tests
         {
             using Example.Program.Session session = Kit.Start(out var output);
             foreach (string line in new[] { "give FineWood 2", "give Iron 1", "craft Cofferforge_LinkHammer", "equip Cofferforge_LinkHammer",
-                         "place piece_chest_wood 3 0 2", "place smelter 0 0 4", "look 0 1.4 4.9", "click left", "look 3 0.4 2", "click left",
-                         "look 0 1.4 4.9", "click right", "look 3 0.4 2", "click right", "look 0 1.4 4.9" })
+                         "place piece_chest_wood 3 0 2", "place smelter 0 0 4", "look 0 1.4 3.1", "click left", "look 3 0.4 2", "click left",
+                         "look 0 1.4 3.1", "click right", "look 3 0.4 2", "click right", "look 0 1.4 3.1" })
                 session.Act(line);
             string run = output.ToString();
             Assert.Contains("<color=#70E4DD>LMB: Input</color>   <color=#FF5258>RMB: Output</color>", run);

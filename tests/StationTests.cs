@@ -25,15 +25,15 @@ namespace Tests
                 place piece_chest_wood 3 0 2
                 place piece_chest_wood -3 0 2
                 place smelter 0 0 4
-                look 0 1.4 4.9
+                look 0 1.4 3.1
                 press LeftControl+F7
                 look 3 0.4 2
                 press LeftControl+F7
-                look 0 1.4 4.9
+                look 0 1.4 3.1
                 press LeftControl+F8
                 look -3 0.4 2
                 press LeftControl+F8
-                look 0 1.4 4.9
+                look 0 1.4 3.1
                 look -3 0.4 2
                 open
                 put CopperOre 2
@@ -43,7 +43,7 @@ namespace Tests
                 put CopperOre 1
                 close
                 wait 3
-                look 0 1.4 4.9
+                look 0 1.4 3.1
                 smelter
                 look -3 0.4 2
                 chest

@@ -26,7 +26,7 @@ namespace Tests
                 close
                 place smelter 0 0 4
                 wait 3
-                look 0 1.4 4.9
+                look 0 1.4 3.1
                 smelter
                 look -3 0.4 2
                 chest

@@ -240,6 +240,10 @@ namespace UnityEngine
                 made.gameObject = copy;
                 if (c is Behaviour b) ((Behaviour)made).enabled = b.enabled;
                 foreach (FieldInfo f in Fields(c.GetType())) f.SetValue(made, f.GetValue(c));
+                // Built-in components keep their settings (a collider's size, a renderer's material) in properties.
+                foreach (PropertyInfo p in c.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public))
+                    if (p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0 && !typeof(Behaviour).IsAssignableFrom(p.DeclaringType) && typeof(Component).IsAssignableFrom(p.DeclaringType) && p.DeclaringType != typeof(Component) && p.DeclaringType != typeof(Transform) && p.Name != "material")
+                        p.SetValue(made, p.GetValue(c));
                 copy.Components.Add(made);
                 map[c] = made;
             }
