@@ -240,10 +240,6 @@ namespace UnityEngine
                 made.gameObject = copy;
                 if (c is Behaviour b) ((Behaviour)made).enabled = b.enabled;
                 foreach (FieldInfo f in Fields(c.GetType())) f.SetValue(made, f.GetValue(c));
-                // Built-in components keep their settings (a collider's size, a renderer's material) in properties.
-                foreach (PropertyInfo p in c.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public))
-                    if (p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0 && !typeof(Behaviour).IsAssignableFrom(p.DeclaringType) && typeof(Component).IsAssignableFrom(p.DeclaringType) && p.DeclaringType != typeof(Component) && p.DeclaringType != typeof(Transform) && p.Name != "material")
-                        p.SetValue(made, p.GetValue(c));
                 copy.Components.Add(made);
                 map[c] = made;
             }
@@ -251,12 +247,18 @@ namespace UnityEngine
             return copy;
         }
 
-        /// <summary>The fields Unity serialises: public instance fields of the component's own classes.</summary>
+        /// <summary>
+        /// The fields Unity serialises: public instance fields of the component's own classes, and
+        /// for built-in components (colliders, renderers, mesh filters) the settings they keep in
+        /// auto-properties, such as a collider's size.
+        /// </summary>
         private static IEnumerable<FieldInfo> Fields(Type type)
         {
+            bool builtIn = !typeof(Behaviour).IsAssignableFrom(type) && type != typeof(Transform);
             for (Type t = type; t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
-                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly))
-                    if (!typeof(Delegate).IsAssignableFrom(f.FieldType)) yield return f;
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if ((f.IsPublic || builtIn && f.Name.EndsWith(">k__BackingField", StringComparison.Ordinal)) && !typeof(Delegate).IsAssignableFrom(f.FieldType))
+                        yield return f;
         }
 
         private static object Remap(object value, Dictionary<Object, Object> map)
