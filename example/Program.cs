@@ -50,6 +50,7 @@ namespace Example
                 host = new GameObject("BepInEx_Manager");
                 if (!args.Contains("--no-vplus")) Load(typeof(ValheimPlus.ValheimPlusPlugin));
                 Load(typeof(Cofferforge.Plugin));
+                output.WriteLine("Config folder: " + config);
                 World.Build();
                 ZDOMan.SetSessionID(1L);
                 ZNet net = World.Start();
@@ -142,7 +143,10 @@ namespace Example
                     Input.Press(a[1].Split('+').Select(k => Enum.Parse<KeyCode>(k, true)).ToArray());
                     return true;
                 case "click" when a.Length == 2 && (a[1] == "left" || a[1] == "right"):
+                    List<Piece> before = Piece.GetAllPieces().ToList();
                     Input.ClickMouse(a[1] == "left" ? 0 : 1);
+                    UnityHost.Frame();
+                    foreach (Piece made in Piece.GetAllPieces().Except(before)) output.WriteLine("Placed " + made.name.Replace("(Clone)", "") + " at " + made.transform.position);
                     return true;
                 case "open":
                     Input.Press(KeyCode.E);
@@ -158,7 +162,7 @@ namespace Example
                     ItemDrop.ItemData tool = me.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab.name == a[1]);
                     output.WriteLine(me.EquipItem(tool) ? "Equipped " + a[1] : "Not carried: " + a[1]);
                     return true;
-                case "build" when a.Length == 2:
+                case "build" when a.Length == 2 && ZNetScene.instance.GetPrefab(a[1]):
                     output.WriteLine(me.SetSelectedPiece(ZNetScene.instance.GetPrefab(a[1])) ? "Building " + a[1] : "Not in the tool's pieces: " + a[1]);
                     return true;
                 case "craft" when a.Length >= 2 && ObjectDB.instance.GetRecipe(a[1]):
