@@ -242,9 +242,12 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     {
         if (!m_nview.IsOwner()) return;
         bool granted = !IsInUse() && CheckAccess(playerID);
-        if (granted) SetInUse(true);
         // The opener becomes the owner, so it can clear InUse when it closes.
-        if (granted) m_nview.GetZDO().SetOwner(uid);
+        if (granted)
+        {
+            SetInUse(true);
+            m_nview.GetZDO().SetOwner(uid);
+        }
         m_nview.InvokeRPC(uid, "OpenRespons", granted);
     }
 
