@@ -6,7 +6,7 @@ using System.Reflection.Emit;
 using HarmonyLib;
 using UnityEngine;
 
-namespace Cofferforge;
+namespace Cofferforge.V0_2_2;
 
 // Support only the closed contact between adjacent same-rot chests' undersides and tops.
 internal static class ChestContact

@@ -5,7 +5,7 @@ using System.IO.Compression;
 using UnityEngine;
 using UnityEngine.Rendering;
 
-namespace Cofferforge;
+namespace Cofferforge.V0_2_2;
 
 internal static partial class FullaArt
 {

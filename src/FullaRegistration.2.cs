@@ -6,7 +6,7 @@ using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 
-namespace Cofferforge;
+namespace Cofferforge.V0_2_2;
 
 internal static class FullaRegistration
 {

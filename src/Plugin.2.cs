@@ -1,7 +1,7 @@
 using BepInEx;
 using HarmonyLib;
 
-namespace Cofferforge;
+namespace Cofferforge.V0_2_2;
 
 [BepInPlugin(Id, Name, Version)]
 [BepInDependency("org.bepinex.plugins.valheim_plus", BepInDependency.DependencyFlags.SoftDependency)]

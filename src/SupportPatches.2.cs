@@ -5,7 +5,7 @@ using System.Reflection.Emit;
 using HarmonyLib;
 using UnityEngine;
 
-namespace Cofferforge
+namespace Cofferforge.V0_2_2
 {
     /// <summary>
     /// Lets a chest count as support for another chest, in placement checks and in the structural
