@@ -9,6 +9,9 @@
  */
 using System.Collections.Generic;
 using System;
+using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
@@ -98,12 +101,12 @@ namespace Cofferforge
             near.RemoveWhere(c => !c || !c.gameObject.activeInHierarchy || !CloseTo(player, c, Leave));
             Container best = null; float bestDistance = Enter;
             Vector3 position = player.transform.position;
-            foreach (WearNTear row in WearNTear.GetAllInstances())
+            foreach (WearNTear piece in WearNTear.GetAllInstances())
             {
-                // A cheap prefilter keeps rows within 6 m (36 squared) of the player's feet before
+                // A cheap prefilter keeps pieces within 6 m (36 squared) of the player's feet before
                 // the eye-to-coffer check.
-                if (!row || !row.gameObject.activeInHierarchy || (row.transform.position - position).sqrMagnitude > 36f) continue;
-                Container c = row.GetComponent<Container>();
+                if (!piece || !piece.gameObject.activeInHierarchy || (piece.transform.position - position).sqrMagnitude > 36f) continue;
+                Container c = piece.GetComponent<Container>();
                 if (!c || near.Contains(c) || !FullaRegistration.IsWard(c)) continue;
                 float distance = FullaRegistration.DistanceToCoffer(c, player.GetEyePoint());
                 if (distance > Enter) continue;
@@ -139,9 +142,9 @@ namespace Cofferforge
         {
             // Placed wards are matched by their networked prefab hash rather than their object
             // name.
-            int hash = "Cofferforge_FullaWard".GetStableHashCode();
-            foreach (WearNTear row in WearNTear.GetAllInstances()) if (row && row.gameObject.activeInHierarchy && Inside(position, row.transform.position))
-                { ZNetView view = row.GetComponent<ZNetView>(); if (view && view.IsValid() && view.GetZDO().GetPrefab() == hash) return true; }
+            int hash = FullaRegistration.Id.GetStableHashCode();
+            foreach (WearNTear piece in WearNTear.GetAllInstances()) if (piece && piece.gameObject.activeInHierarchy && Inside(position, piece.transform.position))
+                { ZNetView view = piece.GetComponent<ZNetView>(); if (view && view.IsValid() && view.GetZDO().GetPrefab() == hash) return true; }
             return false;
         }
         /// <summary>
@@ -152,7 +155,7 @@ namespace Cofferforge
         /// <summary>
         /// Matches the prefab itself or an instantiated copy with Unity's Clone suffix.
         /// </summary>
-        private static bool IsFulla(GameObject piece) { return piece && (piece.name == "Cofferforge_FullaWard" || piece.name == "Cofferforge_FullaWard(Clone)"); }
+        private static bool IsFulla(GameObject piece) { return piece && (piece.name == FullaRegistration.Id || piece.name == FullaRegistration.Id + "(Clone)"); }
         internal static bool RejectPlacement(Player player, Piece piece)
         { // True only for the ordinary ghost result; never hides unrelated placement invalidity causes.
             if (!Plugin.Ready || !piece || !IsFulla(piece.gameObject) || Status.Invoke(player) != Player.PlacementStatus.Valid) return false;
@@ -174,20 +177,20 @@ namespace Cofferforge
         }
         [HarmonyPatch(typeof(Player), "TryPlacePiece")] private static class Commit
         { // Re-check right after the engine's placement ghost refresh, before the piece is placed.
-          static System.Collections.Generic.IEnumerable<HarmonyLib.CodeInstruction> Transpiler(System.Collections.Generic.IEnumerable<HarmonyLib.CodeInstruction> instructions, System.Reflection.Emit.ILGenerator il)
-            { var code = System.Linq.Enumerable.ToList(instructions); System.Reflection.MethodInfo refresh = AccessTools.Method(typeof(Player), "UpdatePlacementGhost");
+          static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions, ILGenerator il)
+            { var code = instructions.ToList(); MethodInfo refresh = AccessTools.Method(typeof(Player), "UpdatePlacementGhost");
               // Collects the instruction index of every call to UpdatePlacementGhost.
-              int[] site = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(code, (i,n)=>new { i,n}), x => x.i.Calls(refresh)), x => x.n));
+              int[] site = code.Select((i,n)=>new { i,n}).Where(x => x.i.Calls(refresh)).Select(x => x.n).ToArray();
               // Requires exactly one such call with an instruction after it; otherwise patching
               // fails loudly instead of injecting in the wrong place.
-              if (site.Length != 1 || site[0] + 1 >= code.Count) throw new System.InvalidOperationException("Unexpected Valheim TryPlacePiece placement refresh");
+              if (site.Length != 1 || site[0] + 1 >= code.Count) throw new InvalidOperationException("Unexpected Valheim TryPlacePiece placement refresh");
               // The label goes on the instruction that followed the call. The insertion pushes
               // that instruction after the new code, so a false result falls through to the
               // original flow.
               var skip = il.DefineLabel(); code[site[0] + 1].labels.Add(skip);
               // Loads the player and the method's first argument and calls RejectPlacement; on
               // true it returns false from TryPlacePiece.
-              code.InsertRange(site[0] + 1, new HarmonyLib.CodeInstruction[]{new HarmonyLib.CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_0), new HarmonyLib.CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_1), new HarmonyLib.CodeInstruction(System.Reflection.Emit.OpCodes.Call, AccessTools.Method(typeof(FullaPlacement), nameof(RejectPlacement))), new HarmonyLib.CodeInstruction(System.Reflection.Emit.OpCodes.Brfalse, skip), new HarmonyLib.CodeInstruction(System.Reflection.Emit.OpCodes.Ldc_I4_0), new HarmonyLib.CodeInstruction(System.Reflection.Emit.OpCodes.Ret)}); return code; }
+              code.InsertRange(site[0] + 1, new CodeInstruction[]{new CodeInstruction(OpCodes.Ldarg_0), new CodeInstruction(OpCodes.Ldarg_1), new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(FullaPlacement), nameof(RejectPlacement))), new CodeInstruction(OpCodes.Brfalse, skip), new CodeInstruction(OpCodes.Ldc_I4_0), new CodeInstruction(OpCodes.Ret)}); return code; }
         }
     }
 }
