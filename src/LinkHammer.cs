@@ -365,11 +365,11 @@ internal static class LinkHammer
         if (ActiveSelection && ChestLocks.Data(liveChest) != null && VisibleChest(p, liveChest, actor))
         {
             // Input requires the chest's feed permission; output always passes this check.
-            bool near = direction != StationDirection.Feed ||
-                        ChestMachineFeed.Allows(liveChest, true);
+            bool feedAllowed = direction != StationDirection.Feed ||
+                               ChestMachineFeed.Allows(liveChest, true);
             // The preview uses the direction colour only when this pair would pass the distance,
             // permission and reach checks; otherwise it is drawn in grey.
-            Color selectedColor = near && StationRoutes.AllowsLinked(liveChest, actor) &&
+            Color selectedColor = feedAllowed && StationRoutes.AllowsLinked(liveChest, actor) &&
                                   Near(p, liveChest, 5f) && Near(p, selected, 8f) &&
                                   VPlusLocks.InLinkReach(selected, liveChest, direction)
                 ? ColorFor(direction)
@@ -565,15 +565,13 @@ internal static class LinkHammer
     private static float StationExit(Component station, Bounds bounds,
         Vector3 origin, Vector3 towardChest)
     {
-        // Here `used` is a local variable holding the footprint exit distance, not the stroke
-        // counter.
-        float used = ExitFrom(station.transform, bounds, origin, towardChest);
+        float footprintExit = ExitFrom(station.transform, bounds, origin, towardChest);
         // MachineBodies is filled by StationBodyBounds, which Route calls before RouteGap.
-        if (!MachineBodies.TryGetValue(station, out Collider[] solid) || used <= 0.01f)
-            return used;
+        if (!MachineBodies.TryGetValue(station, out Collider[] solid) || footprintExit <= 0.01f)
+            return footprintExit;
         // Rays start 0.35 past the footprint exit and point back at the machine, at heights −0.1,
         // 0 and +0.1. fire − hit.distance is how far the hit surface lies from origin.
-        float fire = used + 0.35f;
+        float fire = footprintExit + 0.35f;
         float deeper = -1f;
         for (int step = -1; step <= 1; step++)
         {
@@ -586,7 +584,7 @@ internal static class LinkHammer
         }
         // With a footprint exit of 1.2 (fire 1.55) and a hit at distance 0.75, the surface sits
         // 0.8 out, so 0.89 is returned. The result never exceeds the footprint exit.
-        return deeper >= 0f ? Mathf.Min(used, deeper + 0.09f) : used;
+        return deeper >= 0f ? Mathf.Min(footprintExit, deeper + 0.09f) : footprintExit;
     }
 
     internal static bool RouteGap(Transform chestTf, Bounds chestFit,
@@ -767,8 +765,8 @@ internal static class LinkHammer
                 RouteSpec spec = StationCatalog.Find(station);
                 // The prompt lists only the directions the machine supports, separated by three
                 // spaces when it supports both.
-                string prompt = (spec.Feed ? "<color=#70E4DD>LMB: Input</color>" : "") +
-                                (spec.Output ? (spec.Feed ? "   " : "") + "<color=#FF5258>RMB: Output</color>" : "");
+                string prompt = (spec.Feed ? "<color=" + FeedColor + ">LMB: Input</color>" : "") +
+                                (spec.Output ? (spec.Feed ? "   " : "") + "<color=" + OutputColor + ">RMB: Output</color>" : "");
                 ___m_hoverName.text = ___m_hoverName.text + "\n" + prompt;
             }
             else if (ChestLocks.Data(chest) != null && LinkHammer.ActiveSelection)
