@@ -85,10 +85,10 @@ namespace Cofferforge
         /// Returns the station's network view only for built pieces that the catalog knows and
         /// whose view is valid. Every caller treats a null result as not a routable station.
         /// </summary>
-        internal static ZNetView View(Component smelter)
+        internal static ZNetView View(Component station)
         {
-            if (!smelter || !smelter.GetComponent<Piece>() || StationCatalog.Find(smelter) == null) return null;
-            ZNetView view = smelter.GetComponent<ZNetView>();
+            if (!station || !station.GetComponent<Piece>() || StationCatalog.Find(station) == null) return null;
+            ZNetView view = station.GetComponent<ZNetView>();
             return view && view.IsValid() ? view : null;
         }
 
@@ -106,7 +106,7 @@ namespace Cofferforge
             /// ShieldGenerator is hooked on Start and every other type on Awake. Smelter is added
             /// to the catalog's interaction types.
             /// </summary>
-            static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+            static IEnumerable<System.Reflection.MethodBase> TargetMethods()
             {
                 foreach (Type type in StationCatalog.InteractionTypes.Concat(new[] { typeof(Smelter) }))
                     yield return AccessTools.Method(type, type == typeof(ShieldGenerator) ? "Start" : "Awake");
@@ -230,18 +230,18 @@ namespace Cofferforge
         /// non-teleporting player. That player must have built the station, have ward access there
         /// and stand within 8 units of it.
         /// </summary>
-        internal static bool Receive(Component smelter, long sender, long actor,
+        internal static bool Receive(Component station, long sender, long actor,
             int direction, int requested, ZDOID chestId)
         {
-            if (!VPlusLocks.RoutingAvailable || StationCatalog.Find(smelter)?.Supports(
+            if (!VPlusLocks.RoutingAvailable || StationCatalog.Find(station)?.Supports(
                     (StationDirection)direction) != true || requested < (int)StationRouteMode.Defaults ||
                 requested > (int)StationRouteMode.Linked) return false;
-            ZNetView view = View(smelter);
+            ZNetView view = View(station);
             Player builder = ChestLocks.ResolveSender(sender, actor);
             if (!view || !view.IsOwner() || !builder || builder.IsDead() || builder.IsTeleporting() ||
-                smelter.GetComponent<Piece>()?.GetCreator() != actor ||
-                !ChestLocks.WardAccessAt(smelter.transform.position, actor) ||
-                Vector3.Distance(smelter.transform.position, builder.transform.position) > 8f) return false;
+                station.GetComponent<Piece>()?.GetCreator() != actor ||
+                !ChestLocks.WardAccessAt(station.transform.position, actor) ||
+                Vector3.Distance(station.transform.position, builder.transform.position) > 8f) return false;
 
             string identity = "";
             // A link also needs the chest to pass AllowsLinked and, for feed, to allow machine
@@ -255,7 +255,7 @@ namespace Cofferforge
                     ((StationDirection)direction == StationDirection.Feed &&
                      !ChestMachineFeed.Allows(chest, true)) ||
                     Vector3.Distance(chest.transform.position, builder.transform.position) > 5f ||
-                    !VPlusLocks.CanLink(smelter, chest, (StationDirection)direction))
+                    !VPlusLocks.CanLink(station, chest, (StationDirection)direction))
                     return false;
                 identity = EnsureToken(chest);
                 if (identity.Length == 0) return false;
@@ -385,7 +385,7 @@ namespace Cofferforge
         [HarmonyPatch]
         static class RouteHover
         {
-            static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods() =>
+            static IEnumerable<System.Reflection.MethodBase> TargetMethods() =>
                 StationCatalog.InteractionTypes.Concat(new[] { typeof(Switch) })
                     .Select(t => AccessTools.Method(t, "GetHoverText"));
 
