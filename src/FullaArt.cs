@@ -80,7 +80,7 @@ namespace Cofferforge
                         if (mat.HasProperty("_MainTex")) mat.SetTexture("_MainTex", tx);
                         if (mat.HasProperty("_Color")) mat.SetColor("_Color", Color.white);
                         if (mat.HasProperty("_Metallic")) mat.SetFloat("_Metallic", metal);
-                        if (mat.HasProperty("_Glossiness")) mat.SetFloat("_Glossiness", mat.HasProperty("_Smoothness") ? 1f - rough : 1f - rough);
+                        if (mat.HasProperty("_Glossiness")) mat.SetFloat("_Glossiness", 1f - rough);
                         if (mat.HasProperty("_Smoothness")) mat.SetFloat("_Smoothness", 1f - rough);
                         ms[g] = mat;
                     }

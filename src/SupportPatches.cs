@@ -61,9 +61,8 @@ namespace Cofferforge
             {
                 if (instruction.opcode == OpCodes.Ldfld && Equals(instruction.operand, Supports))
                 {
-                    CodeInstruction receiver = new CodeInstruction(instruction)
+                    yield return new CodeInstruction(instruction)
                     { opcode = OpCodes.Ldarg_0, operand = null };
-                    yield return receiver;
                     yield return new CodeInstruction(OpCodes.Call, helper);
                 }
                 else yield return instruction;
