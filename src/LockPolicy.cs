@@ -4,7 +4,7 @@ namespace Cofferforge
     {
         internal static bool Valid(int mode)
         {
-            return mode >= 0 && mode <= 2;
+            return mode >= (int)LockMode.Unlocked && mode <= (int)LockMode.Hard;
         }
 
         /// <summary>

@@ -7,7 +7,7 @@ using UnityEngine;
 namespace Cofferforge
 {
     [BepInPlugin(Id, Name, Version)]
-    [BepInDependency("org.bepinex.plugins.valheim_plus", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(VPlusLocks.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Plugin : BaseUnityPlugin
     {
         public const string Id = "TeldaLio.Cofferforge";

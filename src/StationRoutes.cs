@@ -143,8 +143,8 @@ namespace Cofferforge
         {
             switch (data?.GetInt(Key(d), 0) ?? 0)
             {
-                case 2: return StationRouteMode.Linked;
-                case 0: return StationRouteMode.Defaults;
+                case (int)StationRouteMode.Linked: return StationRouteMode.Linked;
+                case (int)StationRouteMode.Defaults: return StationRouteMode.Defaults;
                 default: return StationRouteMode.Off;
             }
         }
