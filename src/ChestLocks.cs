@@ -106,8 +106,8 @@ namespace Cofferforge
             foreach( var player in Player.GetAllPlayers() )
             {
                 if( !player ) continue;
-                var zdo = player.GetComponent<ZNetView>();
-                if( player.GetPlayerID() == actor && zdo && zdo.IsValid() && zdo.GetZDO().GetOwner() == sender ) return player;
+                var view = player.GetComponent<ZNetView>();
+                if( player.GetPlayerID() == actor && view && view.IsValid() && view.GetZDO().GetOwner() == sender ) return player;
             }
             return null;
         }

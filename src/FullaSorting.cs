@@ -170,10 +170,10 @@ namespace Cofferforge
                     // the distance to the box centre. Example: two boxes both touch the sign,
                     // centres 0.5 and 0.9 away. The scores are 0.06 and 0.108, a lead of 0.048,
                     // under 0.07, so the sign is ignored.
-                    float distance = Mathf.Sqrt(chest.LocalBounds.SqrDistance(local))
+                    float score = Mathf.Sqrt(chest.LocalBounds.SqrDistance(local))
                         + 0.12f * Vector3.Distance(local, chest.LocalBounds.center);
-                    if (distance < best) { runnerUp = best; best = distance; owner = chest; }
-                    else if (distance < runnerUp) runnerUp = distance;
+                    if (score < best) { runnerUp = best; best = score; owner = chest; }
+                    else if (score < runnerUp) runnerUp = score;
                 }
                 // The winning score must be at most 0.4 and lead the runner-up by at least 0.07.
                 if (owner == null || best > SignDistance || runnerUp - best < Ambiguity) continue;
