@@ -90,7 +90,7 @@ namespace Cofferforge
                 if (prefab == null || item.m_stack <= 0) continue;
                 // Chests that received this item in the exact pass are skipped in the category
                 // pass.
-                var visited = new System.Collections.Generic.HashSet<Chest>();
+                var visited = new HashSet<Chest>();
                 foreach (var chest in chests)
                 {
                     // Access is checked again for each item; Move checks once more before moving.
